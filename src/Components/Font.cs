@@ -1,0 +1,12 @@
+using Undrium.Components;
+
+namespace Undrium.Components
+{
+    public enum Font
+    {
+        Clean,
+        CleanSmall,
+        Standard,
+        Game
+    }
+}

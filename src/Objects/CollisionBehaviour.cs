@@ -1,0 +1,12 @@
+using Undrium.Components;
+
+namespace Undrium.Objects
+{
+    public enum CollisionBehaviour
+    {
+        Slide,
+        Grip,
+        Bounce,
+    }
+
+}

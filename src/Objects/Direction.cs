@@ -1,0 +1,11 @@
+using Undrium.Components;
+
+namespace Undrium.Objects
+{
+  public enum Direction
+    {
+        NotSet,
+        Horizontal,
+        Vertical
+    }
+}

@@ -7,6 +7,7 @@ namespace Undrium.Components
         Clean,
         CleanSmall,
         Standard,
-        Game
+        Game,
+        Game15
     }
 }

@@ -46,6 +46,7 @@ namespace Undrium.Components
         private static SpriteFont _fontCleanSmall = null;
         private static SpriteFont _fontStandard = null;
         private static SpriteFont _fontGame = null;
+        private static SpriteFont _fontGame15 = null;
 
         private static string _initialiseString = string.Empty;
 
@@ -322,12 +323,12 @@ namespace Undrium.Components
 
         /// <summary>
         /// x and y are in low-res units and are doubled to reach buffer pixels. The drawn size is
-        /// the source size times 2 times scale.
+        /// the source size times 2 times zoom; the colour defaults to white.
         /// </summary>
-        public static void DrawMiscGraphic(MiscGraphic graphicType, int x, int y, float scale, Color colour)
+        public static void DrawMiscGraphic(MiscGraphic graphicType, int x, int y, float zoom = 1.00f, Color? colour = null)
         {
             Rectangle sourceRect = _miscGraphicLocations[(int)graphicType];
-            MainSpriteBatch.Draw(_miscGraphics, new Rectangle(x * 2, y * 2, (int)(sourceRect.Width * 2 * scale), (int)(sourceRect.Height * 2 * scale)), sourceRect, colour);
+            MainSpriteBatch.Draw(_miscGraphics, new Rectangle(x * 2, y * 2, (int)(sourceRect.Width * 2 * zoom), (int)(sourceRect.Height * 2 * zoom)), sourceRect, colour ?? Color.White);
         }
 
         /// <summary>
@@ -464,9 +465,9 @@ namespace Undrium.Components
             DrawText(Font.Clean, x * 2, y * 2, text, Alignment.Left, Color.White, 1);
         }
 
-        public static void DrawTextLoRes(Font font, int x, int y, string text, Alignment align, Color color, int shadow)
+        public static void DrawTextLoRes(Font font, int x, int y, string text, Alignment alignment, Color colour, int shadow = 0)
         {
-            DrawText(font, x * 2, y * 2, text, align, color, shadow);
+            DrawText(font, x * 2, y * 2, text, alignment, colour, shadow);
         }
 
         /// <summary>
@@ -474,6 +475,11 @@ namespace Undrium.Components
         /// width. An unknown Font value leaves spriteFont null, and measuring or drawing with it
         /// fails.
         /// </summary>
+        public static void DrawText(Font font, int x, int y, string text, Alignment align)
+        {
+            DrawText(font, x, y, text, align, Color.White, 0);
+        }
+
         public static void DrawText(Font font, int x, int y, string text, Alignment align, Color color, int shadow)
         {
             Vector2 fontPos;
@@ -495,6 +501,10 @@ namespace Undrium.Components
 
                 case Font.Game:
                     spriteFont = _fontGame;
+                    break;
+
+                case Font.Game15:
+                    spriteFont = _fontGame15;
                     break;
             }
 
@@ -567,6 +577,10 @@ namespace Undrium.Components
 
                 case Font.Game:
                     spriteFont = _fontGame;
+                    break;
+
+                case Font.Game15:
+                    spriteFont = _fontGame15;
                     break;
             }
 
@@ -850,6 +864,7 @@ namespace Undrium.Components
             _fontCleanSmall = ContentObject.Load<SpriteFont>("Fonts/CleanSmall");
             _fontStandard = ContentObject.Load<SpriteFont>("Fonts/Standard");
             _fontGame = ContentObject.Load<SpriteFont>("Fonts/Game");
+            _fontGame15 = ContentObject.Load<SpriteFont>("Fonts/Game15");
 
             MapTiles = LoadTexture("MapTiles");
             MapAnimations = LoadTexture("MapTileAnimations");

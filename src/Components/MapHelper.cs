@@ -688,7 +688,7 @@ namespace Undrium.Components
             return _overlaps;
         }
 
-        public static bool IsPointInView(Vector2 point, int paddingX, int paddingY)
+        public static bool IsPointInView(Vector2 point, int paddingX = 0, int paddingY = 0)
         {
             // Offsets of 100 or less are pulled back by a further 100 pixels. This widens the
             // visible range near the top and left map edges.

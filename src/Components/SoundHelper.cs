@@ -268,7 +268,7 @@ public static class SoundHelper
     /// Called when the volume levels are changed
     /// </summary>
     /// <param name="restartMusic">If a song was playing and the volume is raised, restart that song.</param>
-    public static void RefreshVolumeLevels(bool restartMusic)
+    public static void RefreshVolumeLevels(bool restartMusic = true)
     {
         // These values come straight from the config and do not go through the property setters,
         // so they are not clamped to 0..100 here.
@@ -393,6 +393,15 @@ public static class SoundHelper
         // The list is cleared once every sound has been stopped, so no instance is left playing
         // without a reference.
         AmbientSounds.Clear();
+    }
+
+    /// <summary>
+    /// How long a sound effect plays for
+    /// </summary>
+    /// <param name="sound">Sound effect</param>
+    public static System.TimeSpan GetDuration(SFX sound)
+    {
+        return _sounds[sound].Duration;
     }
 
     /// <summary>

@@ -29,9 +29,10 @@ namespace Undrium.Components
         private static int _stateCounter = 0;
         private static string _localContentZipFile = string.Empty;
 
-        //Strings and parameters
-        private const string _VERSION_URL = "http://www.selrelix.co.uk/undrium/contentversion.ashx";
-        private const string _CONTENT_URL = "http://www.selrelix.co.uk/undrium/Content[VERSION].zip";
+        //Strings and parameters; the environment variable UNDRIUM_UPDATE_SERVER replaces the server address
+        private static string _SERVER_URL => System.Environment.GetEnvironmentVariable("UNDRIUM_UPDATE_SERVER") ?? "http://www.selrelix.co.uk/undrium";
+        private static string _VERSION_URL => _SERVER_URL + "/contentversion.ashx";
+        private static string _CONTENT_URL => _SERVER_URL + "/Content[VERSION].zip";
 
         private static string[] _stateDescription = new string[]{
             "READY",

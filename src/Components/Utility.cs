@@ -10,6 +10,9 @@ namespace Undrium.Components
         private const int _SOFTWARE_VERSION  = 1;
         private const int _SOFTWARE_REVISION = 1;
 
+        public const float TWOPI = MathHelper.TwoPi;
+        public const float HALFPI = MathHelper.PiOver2;
+
         private static Random m_random = new System.Random();
         public static ContentManager Content{get;set;}
         public static double GameTimerMilliseconds{get;set;} = 0;

@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -396,6 +397,66 @@ namespace Undrium.Modules
             ModuleAction result = ModuleAction.Continue;
 
             Utility.Input.RefreshState();
+
+            // Debug controls: 1 freezes, 2 resumes, 3 steps one update while frozen, F1 saves a
+            // screenshot, 4 shows the physics bodies and 5 the map information.
+            if (Utility.Input.IsKeyDown(Keys.D1))
+            {
+                _freeze = true;
+                _freezeHeld = false;
+            }
+
+            if (Utility.Input.IsKeyDown(Keys.D2))
+            {
+                _freeze = false;
+                _freezeHeld = false;
+            }
+
+            if (_freeze)
+            {
+                _freezeAdvance = false;
+                if (Utility.Input.IsKeyDown(Keys.D3))
+                {
+                    if (!_freezeHeld)
+                    {
+                        _freezeHeld = true;
+                        _freezeAdvance = true;
+                    }
+                }
+                else
+                {
+                    _freezeHeld = false;
+                }
+            }
+
+            // Each key acts once per press: nothing more happens until all of them are released.
+            if (_debugKeyHeld)
+            {
+                if (!Utility.Input.IsKeyDown(Keys.F1) && !Utility.Input.IsKeyDown(Keys.D4) && !Utility.Input.IsKeyDown(Keys.D5))
+                {
+                    _debugKeyHeld = false;
+                }
+            }
+            else
+            {
+                if (Utility.Input.IsKeyDown(Keys.F1))
+                {
+                    Screenshot();
+                    _debugKeyHeld = true;
+                }
+
+                if (Utility.Input.IsKeyDown(Keys.D4))
+                {
+                    _drawPhysics = !_drawPhysics;
+                    _debugKeyHeld = true;
+                }
+
+                if (Utility.Input.IsKeyDown(Keys.D5))
+                {
+                    _drawMapInfo = !_drawMapInfo;
+                    _debugKeyHeld = true;
+                }
+            }
 
             // In the Dead state, Back skips the rest of the game-over countdown and returns to the
             // title on this same frame.
@@ -1213,7 +1274,7 @@ namespace Undrium.Modules
                     // clean position is restored and the player is knocked off.
                     if (_playerState == PlayerState.OnRope)
                     {
-                        List<string> playerRopeCollide = _physics.IntersectingEntities(_playerBody, 0, 0);
+                        List<string> playerRopeCollide = _physics.IntersectingEntities(_playerBody, 0, 0).GetIDList();
 
                         if (playerRopeCollide.Count > 0)
                         {
@@ -1615,7 +1676,7 @@ namespace Undrium.Modules
 
                                             for (int p = 0; p < 5; p++)
                                             {
-                                                _baddieParticles.Add(new Particle((int)baddie.X + Utility.GetRandomInt(10, 22), (int)baddie.Y + Utility.GetRandomInt(10, 22), Particle.ParticleTypes.DeathMissile, "" + (baddieType - 3)));
+                                                _baddieParticles.Add(new Particle((int)baddie.X + Utility.GetRandomInt(10, 22), (int)baddie.Y + Utility.GetRandomInt(10, 22), Particle.ParticleTypes.DeathSpinner, "" + (baddieType - 3)));
                                             }
 
                                             SoundHelper.PlaySound(SoundHelper.SFX.Hit1, 60, Utility.GetRandomFloat(-0.5F, 0.5F), false);

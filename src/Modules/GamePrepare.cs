@@ -1,7 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Undrium.Components;
-using Undrium.Components.Utility;
+using static Undrium.Components.Utility;
 
 namespace Undrium.Modules;
 

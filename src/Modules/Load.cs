@@ -2,7 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Undrium.Components;
-using Undrium.Components.Utility;
+using static Undrium.Components.Utility;
 
 namespace Undrium.Modules;
 

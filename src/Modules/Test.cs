@@ -3,10 +3,9 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Undrium.Components;
-using Undrium.Components.Utility;
+using static Undrium.Components.Utility;
 using Undrium.Objects;
 using static Undrium.Components.GraphicsHelper;
-using Input = Undrium.Components.Utility.Input;
 
 namespace Undrium.Modules;
 
@@ -253,7 +252,7 @@ public class Test : ModuleBase
         MainSpriteBatch.Begin();
         // The back buffer is copied into a new target of the same size so it can be encoded as a
         // PNG.
-        Draw(BackBuffer, new Rectangle(0, 0, screenWidth, screenHeight), new Rectangle(0, 0, screenWidth, screenHeight), Color.White);
+        GraphicsHelper.Draw(BackBuffer, new Rectangle(0, 0, screenWidth, screenHeight), new Rectangle(0, 0, screenWidth, screenHeight), Color.White);
         MainSpriteBatch.End();
         SetRenderTarget(null);
         using (var stream = new MemoryStream())

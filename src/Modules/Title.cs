@@ -378,7 +378,7 @@ public class Title : ModuleBase
                     // Back-style input leaves the current menu. On the top level, the handling
                     // below opens the exit confirmation instead. It is ignored on the exit
                     // confirmation itself, where only YES or NO close it.
-                    if (Utility.Input.CheckInput(InputType.MenuBack) || Utility.Input.CheckInput(InputType.KeyboardFire2) || Utility.Input.CheckInput(InputType.GamePadFireB) || Utility.Input.CheckInput(InputType.GamePadFireX) || Utility.Input.CheckInput(InputType.GamePadFireY))
+                    if (Utility.Input.CheckInput(InputType.MenuBack, false) || Utility.Input.CheckInput(InputType.KeyboardFire2, false) || Utility.Input.CheckInput(InputType.GamePadFireB, false) || Utility.Input.CheckInput(InputType.GamePadFireX, false) || Utility.Input.CheckInput(InputType.GamePadFireY, false))
 
                         if (_activeMenus.Current.ID != "EXI")
                         {
@@ -391,12 +391,12 @@ public class Title : ModuleBase
 
                     // Select takes priority over movement, and only one direction is handled per
                     // frame.
-                    if (Utility.Input.CheckInput(InputType.KeyboardFire1) || Utility.Input.CheckInput(InputType.GamePadFireA) || Utility.Input.CheckInput(InputType.Spacebar) || Utility.Input.CheckInput(InputType.Enter))
+                    if (Utility.Input.CheckInput(InputType.KeyboardFire1, false) || Utility.Input.CheckInput(InputType.GamePadFireA, false) || Utility.Input.CheckInput(InputType.Spacebar, false) || Utility.Input.CheckInput(InputType.Enter, false))
                     {
                         _cursorOffset = -1;
                         (result, finishedChoosingMap) = ProcessMenuSelect();
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardUp) || Utility.Input.CheckInput(InputType.GamePadUp) || Utility.Input.CheckInput(InputType.CursorUp))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardUp, false) || Utility.Input.CheckInput(InputType.GamePadUp, false) || Utility.Input.CheckInput(InputType.CursorUp, false))
                     {
                         _activeMenus.Current.PreviousOption();
 
@@ -405,7 +405,7 @@ public class Title : ModuleBase
 
                         SoundHelper.PlaySound(SoundHelper.SFX.Step1);
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardDown) || Utility.Input.CheckInput(InputType.GamePadDown) || Utility.Input.CheckInput(InputType.CursorDown))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardDown, false) || Utility.Input.CheckInput(InputType.GamePadDown, false) || Utility.Input.CheckInput(InputType.CursorDown, false))
                     {
                         _activeMenus.Current.NextOption();
 
@@ -414,13 +414,13 @@ public class Title : ModuleBase
 
                         SoundHelper.PlaySound(SoundHelper.SFX.Step1);
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardLeft) || Utility.Input.CheckInput(InputType.GamePadLeft) || Utility.Input.CheckInput(InputType.CursorLeft))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardLeft, false) || Utility.Input.CheckInput(InputType.GamePadLeft, false) || Utility.Input.CheckInput(InputType.CursorLeft, false))
                     {
                         ProcessMenuLeftClick();
 
                         _cursorOffset = -1;
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardRight) || Utility.Input.CheckInput(InputType.GamePadRight) || Utility.Input.CheckInput(InputType.CursorRight))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardRight, false) || Utility.Input.CheckInput(InputType.GamePadRight, false) || Utility.Input.CheckInput(InputType.CursorRight, false))
                     {
                         ProcessMenuRightClick();
 
@@ -450,18 +450,18 @@ public class Title : ModuleBase
                 case TitleState.About:
                     // Any confirm or back input closes the About page. Left and right page between
                     // the two blocks of About text.
-                    if (Utility.Input.CheckInput(InputType.Back) || Utility.Input.CheckInput(InputType.MenuBack) || Utility.Input.CheckInput(InputType.Enter) || Utility.Input.CheckInput(InputType.Spacebar) || Utility.Input.CheckInput(InputType.KeyboardFire1) || Utility.Input.CheckInput(InputType.KeyboardFire2) || Utility.Input.CheckInput(InputType.GamePadFireA) || Utility.Input.CheckInput(InputType.GamePadFireB) || Utility.Input.CheckInput(InputType.GamePadFireX) || Utility.Input.CheckInput(InputType.GamePadFireY))
+                    if (Utility.Input.CheckInput(InputType.Back, false) || Utility.Input.CheckInput(InputType.MenuBack, false) || Utility.Input.CheckInput(InputType.Enter, false) || Utility.Input.CheckInput(InputType.Spacebar, false) || Utility.Input.CheckInput(InputType.KeyboardFire1, false) || Utility.Input.CheckInput(InputType.KeyboardFire2, false) || Utility.Input.CheckInput(InputType.GamePadFireA, false) || Utility.Input.CheckInput(InputType.GamePadFireB, false) || Utility.Input.CheckInput(InputType.GamePadFireX, false) || Utility.Input.CheckInput(InputType.GamePadFireY, false))
                     {
                         SoundHelper.PlaySound(SoundHelper.SFX.Land);
 
                         _state = TitleState.Normal;
                         _menuChangeCounter = 20;
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardLeft) || Utility.Input.CheckInput(InputType.GamePadLeft) || Utility.Input.CheckInput(InputType.CursorLeft))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardLeft, false) || Utility.Input.CheckInput(InputType.GamePadLeft, false) || Utility.Input.CheckInput(InputType.CursorLeft, false))
                     {
                         ProcessMenuLeftClick();
                     }
-                    else if (Utility.Input.CheckInput(InputType.KeyboardRight) || Utility.Input.CheckInput(InputType.GamePadRight) || Utility.Input.CheckInput(InputType.CursorRight))
+                    else if (Utility.Input.CheckInput(InputType.KeyboardRight, false) || Utility.Input.CheckInput(InputType.GamePadRight, false) || Utility.Input.CheckInput(InputType.CursorRight, false))
                     {
                         ProcessMenuRightClick();
                     }
@@ -484,7 +484,7 @@ public class Title : ModuleBase
                         {
                             // MenuBack cancels the redefinition part-way. The partial keys are
                             // discarded because SetControls is never called.
-                            if (Utility.Input.CheckInput(InputType.MenuBack))
+                            if (Utility.Input.CheckInput(InputType.MenuBack, false))
                             {
                                 SoundHelper.PlaySound(SoundHelper.SFX.Land);
                                 _state = TitleState.Normal;
@@ -692,7 +692,7 @@ public class Title : ModuleBase
             _connectionIconTimer++;
 
             // Advances the hourglass frame every 4 updates, cycling through six frames (0 to 5).
-            // Draw adds the frame to ConnectionHourglassStart, so those six graphics must be
+            // Draw adds the frame to Connection1, so those six graphics must be
             // consecutive.
             if (_connectionIconTimer == 4)
             {
@@ -1010,7 +1010,7 @@ public class Title : ModuleBase
                         // The cast relies on the hourglass frames being consecutive values of
                         // MiscGraphic.
                         GraphicsHelper.DrawMiscGraphic(
-                            (GraphicsHelper.MiscGraphic)((int)GraphicsHelper.MiscGraphic.ConnectionHourglassStart +
+                            (GraphicsHelper.MiscGraphic)((int)GraphicsHelper.MiscGraphic.Connection1 +
                                                          _connectionIcon), _screenCentreX - 12, _menuPosY - 20);
                     }
 

@@ -19,7 +19,7 @@ public class ParticleList : List<Particle>
     /// <summary>
     /// Updates all the particles and removes any that hit their Age Limit.
     /// </summary>
-    public void Update(bool ignoreViewCheck)
+    public void Update(bool ignoreViewCheck = true)
     {
         // The sign of the drift flips each time the counter runs out. For example, +0.007 is
         // replaced by a value between -0.005 and -0.01, which then lasts 300 to 600 updates.
@@ -58,7 +58,7 @@ public class ParticleList : List<Particle>
         RemoveAll(p => p.Dead);
     }
 
-    public void Draw(Color colour, bool ignoreMapOffset)
+    public void Draw(Color colour, bool ignoreMapOffset = true)
     {
         Draw(colour, BlendState.AlphaBlend, ignoreMapOffset);
     }

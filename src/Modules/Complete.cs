@@ -236,7 +236,7 @@ namespace Undrium.Modules
       if (_exitCounter == 0)
       {
         // Map & border
-        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, null);
+        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, null);
         // Left pieces start _borderOffset pixels to the left and right pieces the same amount to
         // the right, so the border slides inward as the offset falls to 0.
         GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.MenuBorderTL_1, 4 - _borderOffset, 4, 1, Color.White);
@@ -291,7 +291,7 @@ namespace Undrium.Modules
 
         // Layer4 sprites and the shutter use a blend that takes colour by source alpha and writes
         // zero alpha.
-        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, null);
+        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, null);
         SpriteHelper.Draw((int)mapOrigin.X, (int)mapOrigin.Y, Sprite.SpriteLayer.Layer4, _mainDrawColour);
         for (int yy = (int)mapOffest.Y; yy < MapHelper.CurrentMap.HeightInPixels + 80; yy = yy + 16)
         {

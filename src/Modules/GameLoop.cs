@@ -2837,7 +2837,7 @@ namespace Undrium.Modules
 
             if (ConfigHelper.DrawBackground)
             {
-                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
                 // Map layers are drawn 16 pixels up and to the left.
                 GraphicsHelper.Draw(MapHelper.TileTexture_Background1, new Vector2(-16, -16), _backgroundDrawColour);
@@ -2847,14 +2847,14 @@ namespace Undrium.Modules
                 _dustParticles.Draw(_mainDrawColour, false);
             }
 
-            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
             GraphicsHelper.Draw(MapHelper.TileTexture_Layer1, new Vector2(-16, -16), _mainDrawColour);
             SpriteHelper.Draw(0, 0, Sprite.SpriteLayer.Layer1, _mainDrawColour);
 
             GraphicsHelper.MainSpriteBatch.End();
 
-            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
             if (_onScreenMessage != null)
             {
@@ -2893,7 +2893,7 @@ namespace Undrium.Modules
 
             GraphicsHelper.MainSpriteBatch.End();
 
-            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
             GraphicsHelper.Draw(MapHelper.TileTexture_Layer2, new Vector2(-16, -16), _mainDrawColour);
             SpriteHelper.Draw(0, 0, Sprite.SpriteLayer.Layer2, _mainDrawColour);
@@ -2908,7 +2908,7 @@ namespace Undrium.Modules
             _spawnerParticles.Draw(_mainDrawColour, false);
             _baddieParticles.Draw(_mainDrawColour, false);
 
-            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
             GraphicsHelper.Draw(MapHelper.TileTexture_Layer4, new Vector2(-16, -16), _mainDrawColour);
             SpriteHelper.Draw(0, 0, Sprite.SpriteLayer.Layer4, _mainDrawColour);
 
@@ -2916,7 +2916,7 @@ namespace Undrium.Modules
 
             _generalParticles.Draw(_mainDrawColour, false);
 
-            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+            GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
             if (_drawPhysics)
             {
@@ -2997,7 +2997,7 @@ namespace Undrium.Modules
                 int popUpX = GraphicsHelper.BufferWidth / 2 - 250;
                 int popUpY = GraphicsHelper.BufferHeight / 2 - 150 + _popupOffset;
 
-                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
                 DrawPopupBorder(popUpX, popUpY);
                 GraphicsHelper.DrawText(Font.Game, popUpX + 250, popUpY + 80, "CONTINUE", GraphicsHelper.Alignment.Centre, _cursorY == 0 ? _textColour : _textInactiveColour, 1);
@@ -3018,7 +3018,7 @@ namespace Undrium.Modules
                 int popUpX = GraphicsHelper.BufferWidth / 2 - 250;
                 int popUpY = GraphicsHelper.BufferHeight / 2 - 150 + _popupOffset;
 
-                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+                GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
                 DrawPopupBorder(popUpX, popUpY);
 

@@ -782,7 +782,7 @@ public class Title : ModuleBase
             _backgroundParticles.Draw(_menuColour);
         }
 
-        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
         GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.MenuBorderTL_1, 4, 4);
         GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.MenuBorderTR_1, GraphicsHelper.LoResBufferWidth - 52, 4);
@@ -1033,7 +1033,7 @@ public class Title : ModuleBase
 
         float logoZoom = logoWidth / 280.0f;
 
-        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend,
+        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend,
             logoZoom == 1 ? SamplerState.PointClamp : SamplerState.LinearClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
         GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.Logo,
@@ -1574,7 +1574,7 @@ public class Title : ModuleBase
 
         GraphicsHelper.Clear(Color.Transparent);
 
-        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.BackToFront, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+        GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
 
         // Tiles the 96-pixel background graphic. Rows stop at BufferHeight, so any part of the
         // square target below that stays transparent.

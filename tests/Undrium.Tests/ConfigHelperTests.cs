@@ -30,6 +30,11 @@ public class ConfigHelperTests
         Assert.Equal(65, ConfigHelper.KeyboardFire1);
 
         File.Delete(ConfigHelper.SettingsFilename);
+        ConfigHelper.Zoom = 1.5f;
+        ConfigHelper.MusicVolume = 100;
+        ConfigHelper.DrawScanlines = false;
+        ConfigHelper.Style = "Default";
+        ConfigHelper.KeyboardFire1 = 90;
     }
 
     [Fact]

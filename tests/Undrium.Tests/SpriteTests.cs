@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Undrium.Components;
 using Undrium.Objects;
@@ -55,6 +56,28 @@ public class SpriteTests
         Assert.True(burst.IsDead);
         Assert.DoesNotContain(burst, SpriteHelper.Sprites);
         Assert.Contains(player, SpriteHelper.Sprites);
+    }
+
+    [Fact]
+    public void ASoundTriggerPlaysWhenASpriteOfItsTypeReachesItsFrame()
+    {
+        // PlaySound records when each effect last played, for its repeat limiter
+        var lastPlayed = (Dictionary<SoundHelper.SFX, int>)typeof(SoundHelper).GetField("_repeatCounter", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        lastPlayed[SoundHelper.SFX.StatueMove] = 0;
+        SpriteHelper.SoundTriggers.Add(new SpriteSoundTrigger("GUARDIAN1", 3, SoundHelper.SFX.StatueMove));
+        Sprite player = SpriteHelper.Add("PLAYER", "PLAYER", GraphicsHelper.GraphicsSheet.Sprite48x32, 0, 0, "PLAYER_STAND");
+        Sprite guardian = SpriteHelper.Add("GUARDIAN1", "GUARDIAN1", GraphicsHelper.GraphicsSheet.Sprite40x40, 0, 0, "GUARDIAN1_1");
+
+        // GUARDIAN1_1 steps every 6 updates, so it reaches frame 3 on the 18th
+        for (int i = 0; i < 17; i++)
+        {
+            SpriteHelper.Update(player, new PhysicsBody());
+        }
+
+        Assert.Equal(0, lastPlayed[SoundHelper.SFX.StatueMove]);
+        SpriteHelper.Update(player, new PhysicsBody());
+        Assert.Equal(3, guardian.CurrentAnimation.FrameIndex);
+        Assert.Equal(Main.UpTime, lastPlayed[SoundHelper.SFX.StatueMove]);
     }
 
     [Fact]

@@ -137,8 +137,13 @@ public class PlaythroughTests
 
         WalkThroughDoor(Keys.Left, "Area0");
 
-        // The guardian falls to the knife
-        WalkTo(620);
+        // The guardian falls to the knife, thrown facing right
+        for (int i = 0; i < 300 && Player.X < 620; i++)
+        {
+            Step(Keys.Right);
+        }
+
+        Wait(10);
         for (int i = 0; i < 600 && MapHelper.CurrentMap.Guardians.Count > 0; i++)
         {
             Step(i % 2 == 0 ? Keys.Z : Keys.None);

@@ -95,6 +95,8 @@ public sealed class GameFixture : IDisposable
         {
             for (int i = 0; i < count && !reached; i++)
             {
+                // One update of the fixed step for each frame, however long the last one took to draw
+                _game.ResetElapsedTime();
                 _game.RunOneFrame();
                 // As the window's run loop does: carry out graphics work queued by other threads
                 _runQueuedWork.Invoke(null, null);

@@ -470,16 +470,16 @@ namespace Undrium.Components
             DrawText(font, x * 2, y * 2, text, alignment, colour, shadow);
         }
 
-        /// <summary>
-        /// Right and Centre alignment subtract the measured width, with Centre truncating half the
-        /// width. An unknown Font value leaves spriteFont null, and measuring or drawing with it
-        /// fails.
-        /// </summary>
         public static void DrawText(Font font, int x, int y, string text, Alignment align)
         {
             DrawText(font, x, y, text, align, Color.White, 0);
         }
 
+        /// <summary>
+        /// Right and Centre alignment subtract the measured width, with Centre truncating half the
+        /// width. An unknown Font value leaves spriteFont null, and measuring or drawing with it
+        /// fails.
+        /// </summary>
         public static void DrawText(Font font, int x, int y, string text, Alignment align, Color color, int shadow)
         {
             Vector2 fontPos;

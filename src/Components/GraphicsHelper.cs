@@ -617,12 +617,18 @@ namespace Undrium.Components
 
             try
             {
-                texture = Texture2D.FromStream(_graphics.GraphicsDevice, FileHelper.GetContentFileStream($"Graphics/{ConfigHelper.Style}/{name}.png"));
+                using (Stream stream = FileHelper.GetContentFileStream($"Graphics/{ConfigHelper.Style}/{name}.png"))
+                {
+                    texture = Texture2D.FromStream(_graphics.GraphicsDevice, stream);
+                }
             }
             catch
             {
                 ConfigHelper.Style = "Default";
-                texture = Texture2D.FromStream(_graphics.GraphicsDevice, FileHelper.GetContentFileStream($"Graphics/{ConfigHelper.Style}/{name}.png"));
+                using (Stream stream = FileHelper.GetContentFileStream($"Graphics/{ConfigHelper.Style}/{name}.png"))
+                {
+                    texture = Texture2D.FromStream(_graphics.GraphicsDevice, stream);
+                }
             }
 
 
@@ -632,7 +638,10 @@ namespace Undrium.Components
         public static Texture2D LoadTextureFromFullPath(string fullpath)
         {
             Texture2D tex2D;
-            tex2D = Texture2D.FromStream(_graphics.GraphicsDevice, FileHelper.GetContentFileStream(fullpath));
+            using (Stream stream = FileHelper.GetContentFileStream(fullpath))
+            {
+                tex2D = Texture2D.FromStream(_graphics.GraphicsDevice, stream);
+            }
             return tex2D;
         }
 

@@ -15,6 +15,7 @@ public class UpdateHelperTests : IDisposable
     private readonly GameFixture _game;
     private readonly string _serverFolder = Directory.CreateTempSubdirectory().FullName;
     private readonly string _contentXml = File.ReadAllText("Content/Content.xml");
+    private readonly byte[] _titleImage = File.ReadAllBytes("Content/Maps/Caverns/Title.png");
     private readonly int _port;
     private Process _server;
 
@@ -36,6 +37,10 @@ public class UpdateHelperTests : IDisposable
         {
             File.Copy(file, Path.Combine(extra, Path.GetFileName(file)));
         }
+
+        // A picture the game already has open: Caverns' map set title
+        Directory.CreateDirectory(Path.Combine(_serverFolder, "Maps", "Caverns"));
+        File.Copy("Content/Graphics/Default/Transition.png", Path.Combine(_serverFolder, "Maps", "Caverns", "Title.png"));
 
         string stubs = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(stubs, "stubs", "update_server.py")))
@@ -91,6 +96,7 @@ public class UpdateHelperTests : IDisposable
         Assert.Equal(UpdateHelper.UpdateState.Finished, states[^1]);
         Assert.NotNull(MapHelper.MapSets.Get("Extra"));
         Assert.False(MapHelper.MapSets.Get("Extra").Error);
+        Assert.Equal(File.ReadAllBytes("Content/Graphics/Default/Transition.png"), File.ReadAllBytes("Content/Maps/Caverns/Title.png"));
     }
 
     [Fact]
@@ -117,6 +123,7 @@ public class UpdateHelperTests : IDisposable
         _server?.WaitForExit();
         Directory.Delete(_serverFolder, true);
         File.WriteAllText("Content/Content.xml", _contentXml);
+        File.WriteAllBytes("Content/Maps/Caverns/Title.png", _titleImage);
         if (Directory.Exists("Content/Maps/Extra"))
         {
             Directory.Delete("Content/Maps/Extra", true);

@@ -64,11 +64,12 @@ namespace Undrium.Components
         }
 
         /// <summary>
-        /// Escape and Backspace leave menus, so they cannot be bound to a control.
+        /// Escape and Backspace leave menus, and 1 to 5 and F1 are GameLoop's debug keys, so they
+        /// cannot be bound to a control.
         /// </summary>
         public bool IsKeyValid(Keys key)
         {
-            return key != Keys.None && key != Keys.Escape && key != Keys.Back;
+            return key != Keys.None && key != Keys.Escape && key != Keys.Back && (key < Keys.D1 || key > Keys.D5) && key != Keys.F1;
         }
 
         public string GetKeyDescription(Keys key)

@@ -477,7 +477,7 @@ public class Title : ModuleBase
                             _defineKeysHeld = false;
                         }
                     }
-                    else
+                    else if (_controlsFinished == 0)
                     {
                         // Only frames with exactly one key down are read, so chords are ignored.
                         if (Utility.Input.PressedKeys.Length == 1)

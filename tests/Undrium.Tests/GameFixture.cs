@@ -130,6 +130,19 @@ public sealed class GameFixture : IDisposable
         Frames(3);
     }
 
+    /// <summary>
+    /// Says whether the game has asked to end, and clears the request so that it runs on for the
+    /// tests that follow.
+    /// </summary>
+    public bool TakeExit()
+    {
+        object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game);
+        FieldInfo exiting = platform.GetType().GetField("_isExiting", BindingFlags.NonPublic | BindingFlags.Instance);
+        bool exited = (int)exiting.GetValue(platform) > 0;
+        exiting.SetValue(platform, 0);
+        return exited;
+    }
+
     public void Dispose()
     {
         Run(() => _game.Dispose());

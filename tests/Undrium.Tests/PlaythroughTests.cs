@@ -99,13 +99,66 @@ public class PlaythroughTests
         Assert.Contains(pockets, p => p != null && p.Type == type);
     }
 
-    [Fact]
-    public void TheCavernsCanBeEscaped()
+    private string GameState => Field<object>("_gameState").ToString();
+
+    private void StartCaverns()
     {
         Modules.Title.MapSelection = "Caverns";
         _game.StartModule(ModuleBase.Modules.GamePrepare);
         Assert.True(_game.Frames(400, () => _game.CurrentModuleType == ModuleBase.Modules.GameLoop));
         Wait(40);
+    }
+
+    [Fact]
+    public void TheInGameMenuRaisesTheSoundVolumeAndQuitsToTheTitle()
+    {
+        StartCaverns();
+        ConfigHelper.SoundVolume = 50;
+
+        _game.Press(Keys.Escape);
+        Assert.Equal("Menu", GameState);
+        _game.Press(Keys.Down);
+        _game.Press(Keys.Right);
+        Assert.Equal(60, ConfigHelper.SoundVolume);
+
+        _game.Press(Keys.Down);
+        _game.Press(Keys.Down);
+        _game.Press(Keys.Enter);
+        Assert.True(_game.Frames(60, () => _game.CurrentModuleType == ModuleBase.Modules.Title));
+        ConfigHelper.SoundVolume = 100;
+    }
+
+    [Fact]
+    public void AFatalFallWithNoLivesLeftEndsTheGameOnTheTitle()
+    {
+        StartCaverns();
+        WalkThroughDoor(Keys.Left, "Area1");
+        typeof(GameLoop).GetField("_lives", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_game.CurrentModule, 0);
+
+        // A jump lifted far up the depths turns into a fall too long to survive
+        WalkTo(150);
+        Step(Keys.Up);
+        for (int i = 0; i < 20 && PlayerState != "Jumping"; i++)
+        {
+            Step();
+        }
+
+        Player.Y -= 780;
+        for (int i = 0; i < 200 && GameState != "Dead"; i++)
+        {
+            Step();
+        }
+
+        Assert.Equal("Dead", GameState);
+        Assert.True(_game.Frames(400, () => _game.CurrentModuleType == ModuleBase.Modules.Title));
+    }
+
+    [Fact]
+    public void TheCavernsCanBeEscaped()
+    {
+        File.Delete(Path.Combine(FileHelper.GetLogFolder(), "Scores.bin"));
+        ScoreHelper.Initialise();
+        StartCaverns();
 
         // Down to the depths, over the plant and onto the key's platform
         WalkThroughDoor(Keys.Left, "Area1");
@@ -156,5 +209,13 @@ public class PlaythroughTests
         WalkTo(928);
         _output.WriteLine($"by the lift: {Where}");
         Assert.True(_game.Frames(2000, () => _game.CurrentModuleType == ModuleBase.Modules.Complete));
+
+        // The time is the best so far, so it is saved for the map selection to show
+        Assert.Equal(GameLoop.TimeInSeconds, ScoreHelper.GetScore("Caverns"));
+        Assert.NotEqual("Not Completed", ScoreHelper.GetScoreString("Caverns"));
+
+        // The player stands, and now and then waits
+        Sprite player = (Sprite)typeof(Complete).GetField("_player", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.CurrentModule);
+        Assert.True(_game.Frames(400, () => player.CurrentAnimation.ID.StartsWith("PLAYER_STAND_WAIT")));
     }
 }

@@ -94,6 +94,8 @@ namespace Undrium.Components
             foreach(string subFolder in FileHelper.GetContentSubFolders("Maps"))
             {
                 MapSet _mapSet = new MapSet(subFolder);                
+                // A set that could not be read has been logged already and is left out
+                if (_mapSet.Error) continue;
                 _mapSetList.Add(_mapSet);
 
                 if (_mapSet.TestMode) TestModeMap = _mapSet.Name;

@@ -35,6 +35,25 @@ public class MainTests
     }
 
     [Fact]
+    public void TheTestModuleSavesAScreenshotAndEscapeEndsTheGame()
+    {
+        foreach (string file in Directory.GetFiles(FileHelper.GetScreenshotFolder()))
+        {
+            File.Delete(file);
+        }
+
+        _game.StartModule(ModuleBase.Modules.Test);
+        _game.Frames(10);
+
+        _game.Press(Keys.F1);
+        string screenshot = Assert.Single(Directory.GetFiles(FileHelper.GetScreenshotFolder(), "Screenshot*.png"));
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(screenshot).Take(4));
+
+        _game.Press(Keys.Escape);
+        Assert.True(_game.TakeExit());
+    }
+
+    [Fact]
     public void FreezingStopsTheClockAndStepAdvancesItOneUpdate()
     {
         Modules.Title.MapSelection = "Caverns";

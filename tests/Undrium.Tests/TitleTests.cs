@@ -29,7 +29,7 @@ public class TitleTests
 
     private Menu CurrentMenu => Field<MenuList>("_activeMenus").Current;
 
-    private string State => typeof(Title).GetField("_state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.CurrentModule).ToString();
+    private string State => Field<object>("_state").ToString();
 
     private void Press(params Keys[] keys)
     {

@@ -125,7 +125,8 @@ namespace Undrium.Components
         /// </summary>
         public static void SaveSettings()
         {
-            // Save settings
+            // Save settings, into the fallback output folder too when it does not exist yet
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFilename));
             using (XmlWriter writer = XmlWriter.Create(SettingsFilename))
             {
                 writer.WriteStartElement("Settings");

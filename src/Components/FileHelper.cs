@@ -26,7 +26,7 @@ namespace Undrium.Components
             }
 
             // The fallback folder is not created here. The subfolder getters create their own
-            // folders, but SettingsFilename does not.
+            // folders, and SaveSettings creates the settings file's.
             return outputFolder;
         }
         /// <summary>

@@ -156,7 +156,7 @@ namespace Undrium.Modules
         // animation numbered 1 to 3.
         if (Utility.GetRandomInt(0, 30) == 0)
         {
-          SpriteHelper.SetAnimation(_player, "PLAYER_STAND_WAIT" + Utility.GetRandomInt(1, 4));
+          SpriteHelper.SetAnimation(_player, "PLAYER_STAND_WAIT" + Utility.GetRandomInt(1, 3));
         }
         else
         {

@@ -1572,8 +1572,8 @@ namespace Undrium.Modules
                             AddShooterProjectile((int)shooter.Position.X, (int)shooter.Position.Y, shooter.Type);
 
                             // The lookup is indexed by shooter index. An entry stays null if no
-                            // scenery animation is linked to that shooter.
-                            _shooterSpriteLookup[shooter.Index].CurrentAnimation.Restart();
+                            // scenery animation is linked to that shooter, and then none restarts.
+                            _shooterSpriteLookup[shooter.Index]?.CurrentAnimation.Restart();
                         }
                         else if (shooter.Counter == 65)
                         {

@@ -298,6 +298,15 @@ public class Physics
                     // Redo the step with the blocked directions removed
                     entity.X += entity.StepMoveX;
                     entity.Y += entity.StepMoveY;
+
+                    // A diagonal step that meets a solid only at its corner is missed by the
+                    // one-axis probes, so its horizontal part is dropped.
+                    if(IntersectingEntities(entity, 0, 0).Count > 0)
+                    {
+                        entity.X -= entity.StepMoveX;
+                        entity.SpeedX = 0;
+                        entity.StepMoveX = 0;
+                    }
                 }
             }
             // Acceleration flags last only one update. Accelerate has to be called again before
@@ -324,10 +333,10 @@ public class Physics
                                 entity.SpeedY = 0;
                             break;
                         case CollisionBehaviour.Bounce:
-                            // A bounce here can happen as well as the bounce in the step loop in
-                            // the same update. The second one reverses the sign of the speed that
-                            // the first one produced.
-                            entity.SpeedY = entity.SpeedY < 4 ? -4 : -entity.SpeedY;
+                            // An entity that the step loop has already bounced in this update
+                            // leaves upward, so it keeps that rebound.
+                            if(entity.SpeedY >= 0)
+                                entity.SpeedY = entity.SpeedY < 4 ? -4 : -entity.SpeedY;
                             break;
                     }
                 }

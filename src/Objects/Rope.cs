@@ -151,11 +151,11 @@ public class Rope
             Nodes[iNode].OldY = y2;
         }
 
-        // Refix the first node in place
+        SatisfyConstraints();
+
+        // Refix the first node in place, after the constraints have moved it
         Nodes[0].X = AnchorX;
         Nodes[0].Y = AnchorY;
-
-        SatisfyConstraints();
 
         // Reset accelerations as we do not wish to continuously apply gravity
         for(int iNode = 0; iNode < NodeCount; iNode++)

@@ -52,4 +52,30 @@ public class ConfigHelperTests
         Assert.Equal(70, ConfigHelper.SoundVolume);
         ConfigHelper.SoundVolume = 100;
     }
+
+    [Fact]
+    public void SettingsAreSavedInANewFallbackFolderWhenTheWorkingFolderCannotBeWritten()
+    {
+        string workingFolder = Environment.CurrentDirectory;
+        string dataHome = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        try
+        {
+            // Not even root can create a file in /proc
+            Environment.CurrentDirectory = "/proc";
+            ConfigHelper.Initialise();
+            ConfigHelper.SaveSettings();
+
+            Assert.True(File.Exists(Path.Combine(dataHome, "Undrium", "UndriumSettings.xml")));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingFolder;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+            ConfigHelper.Initialise();
+        }
+
+        Directory.Delete(dataHome, true);
+    }
 }

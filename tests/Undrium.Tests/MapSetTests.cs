@@ -102,6 +102,30 @@ public class MapSetTests : IDisposable
         Assert.Equal("Trial", MapHelper.CurrentMapSet.Name);
     }
 
+    [Fact]
+    public void TwoShootersSharingOneLauncherBothFire()
+    {
+        // Beside the shooter facing left, one facing right whose launcher is the same scenery
+        // animation, so only one of them is linked to it
+        string folder = AddMapSet("Twin", _mapXml.Replace("<StartMap>Area0<", "<StartMap>Area1<"));
+        string area1 = Path.Combine(folder, "Area1.xml");
+        File.WriteAllText(area1, File.ReadAllText(area1).Replace("<objectgroup name=\"PowerUps\">",
+            "<objectgroup name=\"Special\">" +
+            "<object type=\"SHOOTER\" x=\"776\" y=\"480\"><properties><property name=\"Direction\" value=\"RIGHT\"/></properties></object>" +
+            "<object name=\"START\" x=\"76\" y=\"472\"><properties><property name=\"Facing\" value=\"RIGHT\"/></properties></object>" +
+            "</objectgroup><objectgroup name=\"PowerUps\">"));
+        _game.Run(() => MapHelper.Initialise());
+
+        Title.MapSelection = "Twin";
+        _game.StartModule(ModuleBase.Modules.GamePrepare);
+        Assert.True(_game.Frames(400, () => _game.CurrentModuleType == ModuleBase.Modules.GameLoop));
+        Assert.Equal(2, MapHelper.CurrentMap.Shooters.Count);
+
+        // Each shooter fires within 350 updates
+        _game.Frames(400);
+        Assert.Equal(ModuleBase.Modules.GameLoop, _game.CurrentModuleType);
+    }
+
     public void Dispose()
     {
         foreach (string folder in _folders)

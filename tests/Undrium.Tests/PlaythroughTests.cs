@@ -217,5 +217,13 @@ public class PlaythroughTests
         // The player stands, and now and then waits
         Sprite player = (Sprite)typeof(Complete).GetField("_player", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.CurrentModule);
         Assert.True(_game.Frames(400, () => player.CurrentAnimation.ID.StartsWith("PLAYER_STAND_WAIT")));
+
+        // However long it stands, it waits only with the three wait animations there are: the
+        // screen is kept from leaving when its music ends
+        typeof(Complete).GetField("_songState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_game.CurrentModule, 2);
+        Utility.SetRandomSeed(1);
+        _game.Frames(3000);
+        Assert.Equal(ModuleBase.Modules.Complete, _game.CurrentModuleType);
+        Assert.StartsWith("PLAYER_STAND", player.CurrentAnimation.ID);
     }
 }

@@ -51,7 +51,7 @@ namespace Undrium.Components
             // point directly below (0,1) in screen coordinates gives 90, which becomes 0.
             float angle = (float)Math.Atan2(point2.Y - point1.Y, point2.X - point1.X);
             angle *= (180 / (float)Math.PI);
-            if ((angle >= 0) && (angle <= 90)) angle += 270;
+            if ((angle >= 0) && (angle < 90)) angle += 270;
             else if ((angle >= 90) && (angle <= 180)) angle -= 90;
             else angle += 270;
             return angle;

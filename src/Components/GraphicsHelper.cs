@@ -867,6 +867,12 @@ namespace Undrium.Components
 
         private static void RefreshTextures()
         {
+            // The textures of the style being left are released before the new ones load
+            foreach (Texture2D texture in new[] { _miscGraphics, MapTiles, MapAnimations, Sprites24x24, Sprites48x32, Sprites40x40, Particles, Transition })
+            {
+                texture?.Dispose();
+            }
+
             _miscGraphics = LoadTexture("Misc");
 
             _fontClean = ContentObject.Load<SpriteFont>("Fonts/Clean");

@@ -450,6 +450,7 @@ public static class SoundHelper
         if (_currentMusic != null)
         {
             _currentMusic.Stop();
+            _currentMusic.Dispose();
             // Clearing the field makes IsSongComplete report true and lets RefreshVolumeLevels
             // restart the song.
             _currentMusic = null;

@@ -3891,8 +3891,8 @@ namespace Undrium.Modules
             int height = GraphicsHelper.BackBuffer.Height;
 
             // Copies the back buffer into a new render target so it can be saved as a PNG. The
-            // name comes from the time of day, so two screenshots in the same second overwrite
-            // each other.
+            // name comes from the date and the time to the millisecond, so each screenshot keeps
+            // its own file.
             RenderTarget2D rt = GraphicsHelper.CreateRenderTarget(width, height);
 
             GraphicsHelper.SetRenderTarget(rt);
@@ -3909,7 +3909,7 @@ namespace Undrium.Modules
 
                 stream.Position = 0;
                 byte[] bytes = stream.ToArray();
-                string filename = string.Format("Screenshot{0}{1}{2}.png", System.DateTime.Now.Hour.ToString("00"), System.DateTime.Now.Minute.ToString("00"), System.DateTime.Now.Second.ToString("00"));
+                string filename = string.Format("Screenshot{0:yyyyMMddHHmmssfff}.png", System.DateTime.Now);
                 File.WriteAllBytes(Path.Combine(folder, filename), bytes);
             }
 

@@ -27,6 +27,7 @@ public class Test : ModuleBase
     private ParticleList _logoParticlesLayer3 = null!;
     private int _logoParticleDelay2;
     private int _logoParticleDelay3;
+    private readonly BlendState _spriteBlender = new BlendState { ColorSourceBlend = Blend.SourceAlpha, AlphaSourceBlend = Blend.One, ColorDestinationBlend = Blend.InverseSourceAlpha, AlphaDestinationBlend = Blend.One, ColorBlendFunction = BlendFunction.Add, AlphaBlendFunction = BlendFunction.Add };
 
     public override void Initialise(ContentManager content)
     {
@@ -160,7 +161,7 @@ public class Test : ModuleBase
     public override void Draw(GameTime gameTime)
     {
         // Begin draw
-        MainSpriteBatch.Begin(SpriteSortMode.Immediate, new BlendState { ColorSourceBlend = Blend.SourceAlpha, AlphaSourceBlend = Blend.One, ColorDestinationBlend = Blend.InverseSourceAlpha, AlphaDestinationBlend = Blend.One, ColorBlendFunction = BlendFunction.Add, AlphaBlendFunction = BlendFunction.Add }, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
+        MainSpriteBatch.Begin(SpriteSortMode.Immediate, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
         Clear(Color.Black);
 
         DrawText(Font.Game, 300, 10, "AVAILABLE FOR FREE ON", Alignment.Centre);
@@ -260,9 +261,9 @@ public class Test : ModuleBase
             image.SaveAsPng(stream, screenWidth, screenHeight);
             stream.Position = 0;
             var pic = stream.ToArray();
-            // The name uses only hour, minute and second, so shots taken in the same second, or at
-            // the same time on another day, overwrite each other.
-            var saveFileName = $"Screenshot{DateTime.Now.Hour:00}{DateTime.Now.Minute:00}{DateTime.Now.Second:00}.png";
+            // The name holds the date and the time to the millisecond, so each shot keeps its own
+            // file.
+            var saveFileName = $"Screenshot{DateTime.Now:yyyyMMddHHmmssfff}.png";
 
             File.WriteAllBytes(Path.Combine(folder, saveFileName), pic);
         }

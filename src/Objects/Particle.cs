@@ -1702,7 +1702,7 @@ namespace Undrium.Objects
             {
 				// Cause adjustment now
 				if (AngleChangeSpeed > 0)
-					AngleChangeSpeed = Utility.GetRandomFloat(-0.03f, 0.01f);
+					AngleChangeSpeed = Utility.GetRandomFloat(-0.03f, -0.01f);
 				else
 					AngleChangeSpeed = Utility.GetRandomFloat(0.01f, 0.03f);
             }

@@ -125,7 +125,7 @@ namespace Undrium.Components
         /// </summary>
         public static void SaveSettings()
         {
-            // Save settings, into the fallback output folder too when it does not exist yet
+            // Save settings. The output folder may be the fallback one, which nothing has created yet
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFilename));
             using (XmlWriter writer = XmlWriter.Create(SettingsFilename))
             {

@@ -74,8 +74,7 @@ public class ConfigHelperTests
             Environment.CurrentDirectory = workingFolder;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
             ConfigHelper.Initialise();
+            Directory.Delete(dataHome, true);
         }
-
-        Directory.Delete(dataHome, true);
     }
 }

@@ -218,8 +218,8 @@ public class PlaythroughTests
         Sprite player = (Sprite)typeof(Complete).GetField("_player", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.CurrentModule);
         Assert.True(_game.Frames(400, () => player.CurrentAnimation.ID.StartsWith("PLAYER_STAND_WAIT")));
 
-        // However long it stands, it waits only with the three wait animations there are: the
-        // screen is kept from leaving when its music ends
+        // Kept on past the end of its music, the screen has the player wait many times, each time
+        // with one of the three wait animations there are
         typeof(Complete).GetField("_songState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_game.CurrentModule, 2);
         Utility.SetRandomSeed(1);
         _game.Frames(3000);

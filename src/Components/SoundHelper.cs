@@ -291,7 +291,7 @@ public static class SoundHelper
             // update volume level of current song
             if (_currentMusic != null)
             {
-                _currentMusic.Volume = (float)_musicVolume / 100f;
+                _currentMusic.Volume = _musicVolume / 100f;
             }
             // restart song if it has been stopped
             else if (restartMusic && _currentMusicType != Music.None && _currentMusic == null)
@@ -333,10 +333,10 @@ public static class SoundHelper
         }
 
         // calc volume
-        float volume = ((float)volumePercent / 100f);
+        float volume = volumePercent / 100f;
 
         // play the sound
-        _sounds[sound].Play((float)_soundVolume / 100f * volume, pitchAdjust,0f);
+        _sounds[sound].Play(_soundVolume / 100f * volume, pitchAdjust,0f);
 
         // update repeat limiter
         _repeatCounter[sound] = Main.UpTime;
@@ -422,7 +422,7 @@ public static class SoundHelper
             // A fresh instance is created on every call, so the song always starts from the
             // beginning.
             _currentMusic = _music[song].CreateInstance();
-            _currentMusic.Volume = (float)_musicVolume / 100f;
+            _currentMusic.Volume = _musicVolume / 100f;
             _currentMusic.Play();
        }
     }

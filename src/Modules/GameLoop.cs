@@ -1688,14 +1688,14 @@ namespace Undrium.Modules
                                             _generalParticles.Add(new Particle((int)baddie.X, (int)baddie.Y, Particle.ParticleTypes.ExplosionSmall));
                                             // This step is 1 radian, giving 7 blobs at angles 0 to
                                             // 6. The loop below steps by 0.5 and gives 13.
-                                            for (float i = 0; i < (float)(Math.PI * 2); i++)
+                                            for (float i = 0; i < MathHelper.TwoPi; i++)
                                             {
-                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos((float)i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin((float)i) * 8), Particle.ParticleTypes.DeathBlob2, i.ToString()));
+                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos(i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin(i) * 8), Particle.ParticleTypes.DeathBlob2, i.ToString()));
                                             }
 
-                                            for (float i = 0; i < (float)(Math.PI * 2); i += 0.5F)
+                                            for (float i = 0; i < MathHelper.TwoPi; i += 0.5F)
                                             {
-                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos((float)i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin((float)i) * 8), Particle.ParticleTypes.DeathBlob, i.ToString()));
+                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos(i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin(i) * 8), Particle.ParticleTypes.DeathBlob, i.ToString()));
                                             }
 
                                             SoundHelper.PlaySound(SoundHelper.SFX.Hit2, 60, Utility.GetRandomFloat(0, 0.5F), false);
@@ -1707,9 +1707,9 @@ namespace Undrium.Modules
                                         case 16:
                                             _generalParticles.Add(new Particle((int)baddie.X, (int)baddie.Y, Particle.ParticleTypes.ExplosionSmall));
 
-                                            for (float i = 0; i < (float)(Math.PI * 2); i += 0.5F)
+                                            for (float i = 0; i < MathHelper.TwoPi; i += 0.5F)
                                             {
-                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos((float)i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin((float)i) * 8), Particle.ParticleTypes.DeathGhost, i.ToString()));
+                                                _baddieParticles.Add(new Particle((int)baddie.X + 16 + (int)(Math.Cos(i) * 8), (int)baddie.Y + 16 + (int)(Math.Sin(i) * 8), Particle.ParticleTypes.DeathGhost, i.ToString()));
                                             }
 
                                             _baddieParticles.Add(new Particle((int)baddie.X + 8, (int)baddie.Y + 8, Particle.ParticleTypes.DeathGhostEyes, ""));
@@ -2055,7 +2055,7 @@ namespace Undrium.Modules
 
                                     if (_playerState == PlayerState.Standing || _playerState == PlayerState.Walking || _playerState == PlayerState.Ducking)
                                     {
-                                        _playerBody.SpeedY = (float)Utility.GetRandomFloat(-2F, -1F);
+                                        _playerBody.SpeedY = Utility.GetRandomFloat(-2F, -1F);
                                     }
 
                                     _playerBody.GravityAware = true;
@@ -2130,7 +2130,7 @@ namespace Undrium.Modules
 
                             SoundHelper.PlaySound(SoundHelper.SFX.ExtraLife);
 
-                            for (float p = 0; p < MathHelper.TwoPi; p += (float)(Math.PI / 4))
+                            for (float p = 0; p < MathHelper.TwoPi; p += MathHelper.PiOver4)
                             {
                                 _generalParticles.Add(new Particle((int)sprite.X + 16, (int)sprite.Y + 20, Particle.ParticleTypes.Heart, p.ToString()));
                             }
@@ -2147,7 +2147,7 @@ namespace Undrium.Modules
 
                             SoundHelper.PlaySound(SoundHelper.SFX.ExtraLife);
 
-                            for (float p = 0; p < MathHelper.TwoPi; p += (float)(Math.PI / 4))
+                            for (float p = 0; p < MathHelper.TwoPi; p += MathHelper.PiOver4)
                             {
                                 _generalParticles.Add(new Particle((int)sprite.X + 16, (int)sprite.Y + 20, Particle.ParticleTypes.Lightning, p.ToString()));
                             }
@@ -2170,7 +2170,7 @@ namespace Undrium.Modules
                                     _playerBody.SpeedX = -4;
                                 }
 
-                                _playerBody.SpeedY = (float)Utility.GetRandomFloat(-10F, -7F);
+                                _playerBody.SpeedY = Utility.GetRandomFloat(-10F, -7F);
                                 _playerBody.GravityAware = true;
 
                                 SetPlayerState(PlayerState.Tumbling, 0);
@@ -2197,7 +2197,7 @@ namespace Undrium.Modules
                                     _playerBody.SpeedX = -4;
                                 }
 
-                                _playerBody.SpeedY = (float)Utility.GetRandomFloat(-14F, -10F);
+                                _playerBody.SpeedY = Utility.GetRandomFloat(-14F, -10F);
                                 _playerBody.GravityAware = true;
 
                                 SetPlayerState(PlayerState.Tumbling, 0);
@@ -2922,7 +2922,7 @@ namespace Undrium.Modules
             {
                 foreach (PhysicsBody body in _physics.EntityList)
                 {                    
-                    GraphicsHelper.DrawRectangle(new Rectangle((int)body.X - MapHelper.OffsetX, (int)body.Y + body.CollisionOffsetY - MapHelper.OffsetY, body.Width, body.Height - body.CollisionOffsetY), false, new Color((int)body.RenderColor.R, (int)body.RenderColor.G, (int)body.RenderColor.B));
+                    GraphicsHelper.DrawRectangle(new Rectangle((int)body.X - MapHelper.OffsetX, (int)body.Y + body.CollisionOffsetY - MapHelper.OffsetY, body.Width, body.Height - body.CollisionOffsetY), false, new Color(body.RenderColor.R, body.RenderColor.G, body.RenderColor.B));
                     GraphicsHelper.DrawText(Font.Clean, (int)body.X - MapHelper.OffsetX, (int)body.Y - MapHelper.OffsetY - 18, body.ID, GraphicsHelper.Alignment.Left, Color.White, 1);
                 }
             }
@@ -2977,15 +2977,15 @@ namespace Undrium.Modules
                 // Pocket icons are drawn with low-resolution coordinates, while the held sprites
                 // use full buffer coordinates. The two systems differ by the factor of two seen in
                 // the popup drawing.
-                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket1, GraphicsHelper.LoResBufferWidth - 125, 3 + (int)(Math.Sin((double)_pocketWobbleAngle) * (double)_pocketWobble), 1, _hudColour);
-                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket2, GraphicsHelper.LoResBufferWidth - 85, 3 + (int)(Math.Sin((double)_pocketWobbleAngle + 2) * (double)_pocketWobble), 1, _hudColour);
-                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket3, GraphicsHelper.LoResBufferWidth - 45, 3 + (int)(Math.Sin((double)_pocketWobbleAngle + 4) * (double)_pocketWobble), 1, _hudColour);
+                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket1, GraphicsHelper.LoResBufferWidth - 125, 3 + (int)(Math.Sin(_pocketWobbleAngle) * _pocketWobble), 1, _hudColour);
+                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket2, GraphicsHelper.LoResBufferWidth - 85, 3 + (int)(Math.Sin((double)_pocketWobbleAngle + 2) * _pocketWobble), 1, _hudColour);
+                GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.HUDIconPocket3, GraphicsHelper.LoResBufferWidth - 45, 3 + (int)(Math.Sin((double)_pocketWobbleAngle + 4) * _pocketWobble), 1, _hudColour);
 
                 for (int p = 0; p < 3; p++)
                 {
                     if (_pockets[p] != null)
                     {
-                        SpriteHelper.DrawSprite(_pockets[p], GraphicsHelper.BufferWidth - 234 + (p * 80), 14 + (int)(Math.Sin((double)_pocketWobbleAngle + 6 + (double)(p * 2)) * (double)_pocketWobble), _hudColour);
+                        SpriteHelper.DrawSprite(_pockets[p], GraphicsHelper.BufferWidth - 234 + (p * 80), 14 + (int)(Math.Sin((double)_pocketWobbleAngle + 6 + (p * 2)) * _pocketWobble), _hudColour);
                     }
                 }
             }

@@ -44,7 +44,7 @@ public class ParticleList : List<Particle>
         // becomes 2π - 0.01.
         Particle.WindAngle += _globalParticleAngleChangeSpeed;
         if (Particle.WindAngle < 0.0f)
-            Particle.WindAngle = MathHelper.TwoPi - (float)Math.Abs(Particle.WindAngle);
+            Particle.WindAngle = MathHelper.TwoPi - Math.Abs(Particle.WindAngle);
 
         if (Particle.WindAngle > MathHelper.TwoPi)
             Particle.WindAngle -= MathHelper.TwoPi;

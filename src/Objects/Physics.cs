@@ -221,9 +221,9 @@ public class Physics
                 // Each step moves at most one pixel along the faster axis. For example, a speed of
                 // (3.5, -1) gives 4 steps of (0.875, -0.25).
                 if(Math.Abs(entity.SpeedX) > Math.Abs(entity.SpeedY))
-                    entity.StepCount = (int)Math.Ceiling((double)Math.Abs(entity.SpeedX));
+                    entity.StepCount = (int)Math.Ceiling(Math.Abs(entity.SpeedX));
                 else
-                    entity.StepCount = (int)Math.Ceiling((double)Math.Abs(entity.SpeedY));
+                    entity.StepCount = (int)Math.Ceiling(Math.Abs(entity.SpeedY));
                 // StepCount is at least 1 here because one of the speeds is nonzero, so these
                 // divisions cannot divide by zero.
                 entity.StepMoveX = entity.SpeedX / entity.StepCount;

@@ -799,11 +799,7 @@ namespace Undrium.Components
 
         private static bool VerifyVideoMode()
         {
-            bool validVideo = false;
-
-            validVideo = IsOnScreen();
-
-            return validVideo;
+            return IsOnScreen();
         }
 
         /// <summary>

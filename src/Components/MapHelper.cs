@@ -181,9 +181,7 @@ namespace Undrium.Components
 
         public static string GetDiagnosticInformation()
         {
-            string info = string.Empty;
-
-            info = $"Current map: {CurrentMap.ID}\n";
+            string info = $"Current map: {CurrentMap.ID}\n";
             info += $"Offset: {OffsetX}, {OffsetY}\n\n";
             info += $"{_itemLocations}\n";
             info += $"Wall count: {CurrentMap.WallObjects.Count}\n";

@@ -809,7 +809,6 @@ public class Title : ModuleBase
         GraphicsHelper.DrawMiscGraphic(GraphicsHelper.MiscGraphic.MenuBorderBR_3, GraphicsHelper.LoResBufferWidth - 24 - xPos, GraphicsHelper.LoResBufferHeight - 20);
 
         int yPos = 0;
-        yPos = 52;
 
         for (yPos = 52; yPos < (GraphicsHelper.LoResBufferHeight / 2) - 92; yPos += 16)
         {

@@ -299,14 +299,14 @@ namespace Undrium.Components
             int movementXBackground = backgroundOffsetX - _lastRefreshOffsetBackgroundX;
             int movementYBackground = backgroundOffsetY - _lastRefreshOffsetBackgroundY;
 
-            int renderableTories = GraphicsHelper.BackBuffer.Width / 16;
+            int renderableHorizontalTiles = GraphicsHelper.BackBuffer.Width / 16;
             int renderableVerticalTiles = GraphicsHelper.BackBuffer.Height / 16;
 
             // A jump of at least one buffer-width in tiles, measured in pixels, redraws everything
             // rather than shifting the old texture. The jump also resets the pending forced
             // render. The -999 starting values make the first refresh after load take this path
             // too.
-            if (_forceFullRender || Math.Abs(movementX) >= renderableTories || Math.Abs(movementY) >= renderableVerticalTiles)
+            if (_forceFullRender || Math.Abs(movementX) >= renderableHorizontalTiles || Math.Abs(movementY) >= renderableVerticalTiles)
             {
                 fullRender = true;
                 _forceFullRender = false;
@@ -333,31 +333,31 @@ namespace Undrium.Components
                 GraphicsHelper.SetRenderTarget(_tileTexture_Background1[_activeRenderTargetIndex]);
                 GraphicsHelper.Clear(Color.Transparent);
                 GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
-                RenderTiles(backgroundOffsetX, backgroundOffsetY, 0, renderableVerticalTiles + 2, 0, renderableTories + 2, backgroundPixelOffsetX, backgroundPixelOffsetY, TileLayer.Background1);
+                RenderTiles(backgroundOffsetX, backgroundOffsetY, 0, renderableVerticalTiles + 2, 0, renderableHorizontalTiles + 2, backgroundPixelOffsetX, backgroundPixelOffsetY, TileLayer.Background1);
                 GraphicsHelper.MainSpriteBatch.End();
 
                 GraphicsHelper.SetRenderTarget(_tileTexture_Layer1[_activeRenderTargetIndex]);
                 GraphicsHelper.Clear(Color.Transparent);
                 GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
-                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer1);
+                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer1);
                 GraphicsHelper.MainSpriteBatch.End();
 
                 GraphicsHelper.SetRenderTarget(_tileTexture_Layer2[_activeRenderTargetIndex]);
                 GraphicsHelper.Clear(Color.Transparent);
                 GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
-                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer2);
+                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer2);
                 GraphicsHelper.MainSpriteBatch.End();
 
                 GraphicsHelper.SetRenderTarget(_tileTexture_Layer3[_activeRenderTargetIndex]);
                 GraphicsHelper.Clear(Color.Transparent);
                 GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
-                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer3);
+                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer3);
                 GraphicsHelper.MainSpriteBatch.End();
 
                 GraphicsHelper.SetRenderTarget(_tileTexture_Layer4[_activeRenderTargetIndex]);
                 GraphicsHelper.Clear(Color.Transparent);
                 GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone);
-                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer4);
+                RenderTiles(OffsetX, OffsetY, 0, renderableVerticalTiles + 2, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer4);
                 GraphicsHelper.MainSpriteBatch.End();
                 GraphicsHelper.SetRenderTarget(null);
             }
@@ -377,8 +377,8 @@ namespace Undrium.Components
                     // Strip indices are inclusive in RenderTiles, so tileStart to tileEnd covers
                     // three tile columns. The targets are 32 pixels larger than the back buffer,
                     // which leaves margin for the partial-tile pixel offset.
-                    int tileStart = renderableTories;
-                    int tileEnd = renderableTories + 2;
+                    int tileStart = renderableHorizontalTiles;
+                    int tileEnd = renderableHorizontalTiles + 2;
                     if (movementXBackground < 0)
                     {
                         tileStart = 0;
@@ -398,7 +398,7 @@ namespace Undrium.Components
                         tileEnd = 2;
                     }
 
-                    RenderTiles(backgroundOffsetX, backgroundOffsetY, tileStart, tileEnd, 0, renderableTories + 2, backgroundPixelOffsetX, backgroundPixelOffsetY, TileLayer.Background1);
+                    RenderTiles(backgroundOffsetX, backgroundOffsetY, tileStart, tileEnd, 0, renderableHorizontalTiles + 2, backgroundPixelOffsetX, backgroundPixelOffsetY, TileLayer.Background1);
                 }
 
                 GraphicsHelper.MainSpriteBatch.End();
@@ -411,8 +411,8 @@ namespace Undrium.Components
 
                 if (movementX != 0)
                 {
-                    int tileStart = renderableTories;
-                    int tileEnd = renderableTories + 2;
+                    int tileStart = renderableHorizontalTiles;
+                    int tileEnd = renderableHorizontalTiles + 2;
                     if (movementX < 0)
                     {
                         tileStart = 0;
@@ -432,7 +432,7 @@ namespace Undrium.Components
                         tileEnd = 2;
                     }
 
-                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer1);
+                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer1);
                 }
 
                 GraphicsHelper.MainSpriteBatch.End();
@@ -445,8 +445,8 @@ namespace Undrium.Components
 
                 if (movementX != 0)
                 {
-                    int tileStart = renderableTories;
-                    int tileEnd = renderableTories + 2;
+                    int tileStart = renderableHorizontalTiles;
+                    int tileEnd = renderableHorizontalTiles + 2;
                     if (movementX < 0)
                     {
                         tileStart = 0;
@@ -466,7 +466,7 @@ namespace Undrium.Components
                         tileEnd = 2;
                     }
 
-                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer2);
+                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer2);
                 }
 
                 GraphicsHelper.MainSpriteBatch.End();
@@ -480,8 +480,8 @@ namespace Undrium.Components
 
                 if (movementX != 0)
                 {
-                    int tileStart = renderableTories;
-                    int tileEnd = renderableTories + 2;
+                    int tileStart = renderableHorizontalTiles;
+                    int tileEnd = renderableHorizontalTiles + 2;
                     if (movementX < 0)
                     {
                         tileStart = 0;
@@ -501,7 +501,7 @@ namespace Undrium.Components
                         tileEnd = 2;
                     }
 
-                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer3);
+                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer3);
                 }
 
                 GraphicsHelper.MainSpriteBatch.End();
@@ -515,8 +515,8 @@ namespace Undrium.Components
 
                 if (movementX != 0)
                 {
-                    int tileStart = renderableTories;
-                    int tileEnd = renderableTories + 2;
+                    int tileStart = renderableHorizontalTiles;
+                    int tileEnd = renderableHorizontalTiles + 2;
                     if (movementX < 0)
                     {
                         tileStart = 0;
@@ -536,7 +536,7 @@ namespace Undrium.Components
                         tileEnd = 2;
                     }
 
-                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableTories + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer4);
+                    RenderTiles(OffsetX, OffsetY, tileStart, tileEnd, 0, renderableHorizontalTiles + 2, pixelOffsetX, pixelOffsetY, TileLayer.Layer4);
                 }
 
                 GraphicsHelper.MainSpriteBatch.End();

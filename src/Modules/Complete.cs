@@ -258,33 +258,33 @@ namespace Undrium.Modules
         Vector2 mapOrigin = new Vector2((GraphicsHelper.BufferWidth - MapHelper.CurrentMap.WidthInPixels) / 2, (GraphicsHelper.BufferHeight - MapHelper.CurrentMap.HeightInPixels) / 2);
         // Tile textures are drawn 16 pixels up and left of the map origin, while sprites are
         // placed from the origin itself.
-        Vector2 mapOffest = new Vector2(mapOrigin.X - 16, mapOrigin.Y - 16);
+        Vector2 mapOffset = new Vector2(mapOrigin.X - 16, mapOrigin.Y - 16);
         if (ConfigHelper.DrawBackground)
         {
-          GraphicsHelper.Draw(MapHelper.TileTexture_Background1, mapOffest, _backgroundDrawColour);
+          GraphicsHelper.Draw(MapHelper.TileTexture_Background1, mapOffset, _backgroundDrawColour);
         }
-        GraphicsHelper.Draw(MapHelper.TileTexture_Layer1, mapOffest, _mainDrawColour);
+        GraphicsHelper.Draw(MapHelper.TileTexture_Layer1, mapOffset, _mainDrawColour);
         SpriteHelper.Draw((int)mapOrigin.X, (int)mapOrigin.Y, Sprite.SpriteLayer.Layer1, _mainDrawColour);
-        GraphicsHelper.Draw(MapHelper.TileTexture_Layer2, mapOffest, _mainDrawColour);
+        GraphicsHelper.Draw(MapHelper.TileTexture_Layer2, mapOffset, _mainDrawColour);
         SpriteHelper.Draw((int)mapOrigin.X, (int)mapOrigin.Y, Sprite.SpriteLayer.Layer2, _mainDrawColour);
-        GraphicsHelper.Draw(MapHelper.TileTexture_Layer3, mapOffest, _mainDrawColour);
+        GraphicsHelper.Draw(MapHelper.TileTexture_Layer3, mapOffset, _mainDrawColour);
         SpriteHelper.Draw((int)mapOrigin.X, (int)mapOrigin.Y, Sprite.SpriteLayer.Layer3, _mainDrawColour);
-        GraphicsHelper.Draw(MapHelper.TileTexture_Layer4, mapOffest, _mainDrawColour);
+        GraphicsHelper.Draw(MapHelper.TileTexture_Layer4, mapOffset, _mainDrawColour);
 
         // Status
-        GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 170, (int)mapOffest.Y + 70, "CONGRATULATIONS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
-        GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 170, (int)mapOffest.Y + 100, "YOU HAVE ESCAPED!", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+        GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 170, (int)mapOffset.Y + 70, "CONGRATULATIONS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+        GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 170, (int)mapOffset.Y + 100, "YOU HAVE ESCAPED!", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
 
         if (_highScore)
         {
-          GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 568, (int)mapOffest.Y + 375, "YOUR TIME WAS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
-          GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 568, (int)mapOffest.Y + 405, "* " + GameLoop.TimeString + " *", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
-          GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 568, (int)mapOffest.Y + 435, "NEW RECORD TIME!", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+          GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 568, (int)mapOffset.Y + 375, "YOUR TIME WAS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+          GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 568, (int)mapOffset.Y + 405, "* " + GameLoop.TimeString + " *", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+          GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 568, (int)mapOffset.Y + 435, "NEW RECORD TIME!", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
         }
         else
         {
-          GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 568, (int)mapOffest.Y + 390, "YOUR TIME WAS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
-          GraphicsHelper.DrawText(Font.Game, (int)mapOffest.X + 568, (int)mapOffest.Y + 420, "* " + GameLoop.TimeString + " *", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+          GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 568, (int)mapOffset.Y + 390, "YOUR TIME WAS", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
+          GraphicsHelper.DrawText(Font.Game, (int)mapOffset.X + 568, (int)mapOffset.Y + 420, "* " + GameLoop.TimeString + " *", GraphicsHelper.Alignment.Centre, GraphicsHelper.GetColourSetting(ColourSetting.MenuText), 0);
         }
 
         GraphicsHelper.MainSpriteBatch.End();
@@ -293,14 +293,14 @@ namespace Undrium.Modules
         // zero alpha.
         GraphicsHelper.MainSpriteBatch.Begin(SpriteSortMode.Deferred, _spriteBlender, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, null);
         SpriteHelper.Draw((int)mapOrigin.X, (int)mapOrigin.Y, Sprite.SpriteLayer.Layer4, _mainDrawColour);
-        for (int yy = (int)mapOffest.Y; yy < MapHelper.CurrentMap.HeightInPixels + 80; yy = yy + 16)
+        for (int yy = (int)mapOffset.Y; yy < MapHelper.CurrentMap.HeightInPixels + 80; yy = yy + 16)
         {
           // The shutter draws (int)_shutter + 1 black rectangles per 16-pixel row, of heights 0 up
           // to _shutter; as _shutter falls from 16 to 0 the black bands thin out and the map shows
           // through.
           for (int xx = 0; xx <= (int)_shutter; xx++)
           {
-            GraphicsHelper.DrawRectangle((int)mapOffest.X, yy, MapHelper.CurrentMap.WidthInPixels + 32, xx, true, Color.Black);
+            GraphicsHelper.DrawRectangle((int)mapOffset.X, yy, MapHelper.CurrentMap.WidthInPixels + 32, xx, true, Color.Black);
           }
         }
         GraphicsHelper.MainSpriteBatch.End();

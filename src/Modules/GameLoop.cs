@@ -1337,19 +1337,19 @@ namespace Undrium.Modules
                                     rope.MoveEnd(_playerBody.X, _playerBody.Y);
                                 }
 
-                                float initial_speed = _playerBody.SpeedX * 0.75f;
+                                float initialSpeed = _playerBody.SpeedX * 0.75f;
 
-                                if (initial_speed < -6)
+                                if (initialSpeed < -6)
                                 {
-                                    initial_speed = -6;
+                                    initialSpeed = -6;
                                 }
 
-                                if (initial_speed > 6)
+                                if (initialSpeed > 6)
                                 {
-                                    initial_speed = 6;
+                                    initialSpeed = 6;
                                 }
 
-                                rope.Nodes[rope.NodeCount - 1].X += initial_speed;
+                                rope.Nodes[rope.NodeCount - 1].X += initialSpeed;
                                 _currentRope = rope;
                                 _ropeSettleTimer = 30;
 
@@ -1987,11 +1987,11 @@ namespace Undrium.Modules
                             PhysicsBody entityLeft = _physics.GetEntityAtPoint((int)_playerBody.X, (int)_playerBody.Y + _playerBody.Height + 1);
                             PhysicsBody entityRight = _physics.GetEntityAtPoint((int)_playerBody.X + 15, (int)_playerBody.Y + _playerBody.Height + 1);
 
-                            bool fallOfFloor = (entityLeft != null && entityLeft.ID.StartsWith("FLOOR")) || (entityRight != null && entityRight.ID.StartsWith("FLOOR"));
+                            bool fallOffFloor = (entityLeft != null && entityLeft.ID.StartsWith("FLOOR")) || (entityRight != null && entityRight.ID.StartsWith("FLOOR"));
 
                             SetPlayerState(PlayerState.Crouching, 7);
                             _speedAtJumping = _ax;
-                            _jumpSpeed = (fallOfFloor ? JUMP_SPEED_LARGE : JUMP_SPEED_SMALL);
+                            _jumpSpeed = (fallOffFloor ? JUMP_SPEED_LARGE : JUMP_SPEED_SMALL);
                         }
                     }
 

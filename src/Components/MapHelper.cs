@@ -23,7 +23,7 @@ namespace Undrium.Components
         private static RenderTarget2D[] _tileTexture_Layer4 = null;
         private static int _activeRenderTargetIndex = 0;
         private static bool _forceFullRender = false;
-        private static int _nextBubblerSpawnerCheckIndex = 0;
+        private static int _nextBubbleSpawnerCheckIndex = 0;
         private static int _globalEntityIndex = 0;
         private static string _itemLocations = string.Empty;
         #endregion
@@ -160,7 +160,7 @@ namespace Undrium.Components
             _itemLocations += $"{GetCollectableInformation("BLUEKEY")}\n";
 
             ActiveBubbleSpawners = new ActiveBubbleSpawnerList();
-            _nextBubblerSpawnerCheckIndex = 0;
+            _nextBubbleSpawnerCheckIndex = 0;
 
             if (isComplete)
                 CurrentMap = _maps.GetByFilename("Area0");
@@ -240,7 +240,7 @@ namespace Undrium.Components
             OffsetY = 0;
             // The spawner index and the active spawners reset here because they index into the
             // previous map's spawner list.
-            _nextBubblerSpawnerCheckIndex = 0;
+            _nextBubbleSpawnerCheckIndex = 0;
 
             ActiveBubbleSpawners = new ActiveBubbleSpawnerList();
 
@@ -566,25 +566,25 @@ namespace Undrium.Components
                 // map changes, so it stays in range for the new spawner list. The +8 and +24
                 // offsets measure from a point inside the player rather than from its top-left
                 // corner.
-                float _distance = GeometryHelper.DistanceBetweenPoints(playerX + 8, playerY + 24, CurrentMap.BubbleSpawners[_nextBubblerSpawnerCheckIndex].X, CurrentMap.BubbleSpawners[_nextBubblerSpawnerCheckIndex].Y);
+                float _distance = GeometryHelper.DistanceBetweenPoints(playerX + 8, playerY + 24, CurrentMap.BubbleSpawners[_nextBubbleSpawnerCheckIndex].X, CurrentMap.BubbleSpawners[_nextBubbleSpawnerCheckIndex].Y);
 
                 if (_distance < 1000)
                 {
-                    if (!ActiveBubbleSpawners.ContainsIndex(_nextBubblerSpawnerCheckIndex))
-                        ActiveBubbleSpawners.Add(new ActiveBubbleSpawner(_nextBubblerSpawnerCheckIndex, CurrentMap.BubbleSpawners[_nextBubblerSpawnerCheckIndex]));
+                    if (!ActiveBubbleSpawners.ContainsIndex(_nextBubbleSpawnerCheckIndex))
+                        ActiveBubbleSpawners.Add(new ActiveBubbleSpawner(_nextBubbleSpawnerCheckIndex, CurrentMap.BubbleSpawners[_nextBubbleSpawnerCheckIndex]));
 
                     if (_distance < distanceToNearest)
                         distanceToNearest = _distance;
                 }
                 else
                 {
-                    if (ActiveBubbleSpawners.ContainsIndex(_nextBubblerSpawnerCheckIndex))
-                        ActiveBubbleSpawners.RemoveByIndex(_nextBubblerSpawnerCheckIndex);
+                    if (ActiveBubbleSpawners.ContainsIndex(_nextBubbleSpawnerCheckIndex))
+                        ActiveBubbleSpawners.RemoveByIndex(_nextBubbleSpawnerCheckIndex);
                 }
 
-                _nextBubblerSpawnerCheckIndex++;
+                _nextBubbleSpawnerCheckIndex++;
 
-                if (_nextBubblerSpawnerCheckIndex == CurrentMap.BubbleSpawners.Count) _nextBubblerSpawnerCheckIndex = 0;
+                if (_nextBubbleSpawnerCheckIndex == CurrentMap.BubbleSpawners.Count) _nextBubbleSpawnerCheckIndex = 0;
 
                 spawnerLocations = new List<Vector2>();
 

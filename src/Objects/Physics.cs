@@ -346,7 +346,7 @@ public class Physics
 
             // Intersections include non-solid and excluded bodies, and ignore the collision
             // category.
-            entity.AppendIntersections(IntersectingNoneSolidEntities(entity).GetIDList());
+            entity.AppendIntersections(AllIntersectingEntities(entity).GetIDList());
         }
     }
 
@@ -606,7 +606,7 @@ public class Physics
     /// <summary>
     /// Gets all entities, solid or not, that an entity intersects
     /// </summary>
-    private PhysicsBodyList IntersectingNoneSolidEntities(PhysicsBody entity)
+    private PhysicsBodyList AllIntersectingEntities(PhysicsBody entity)
     {
         PhysicsBodyList list = new PhysicsBodyList();
         foreach(PhysicsBody other in EntityList)
